@@ -1,0 +1,1 @@
+<%@ Page Inherits="DownloadControlLibrary.Download" AutoEventWireup="false" %>
