@@ -40,7 +40,7 @@ def read(s):
 
 
 def send(s, data):
-	for i in range(0, max(len(data), 1), 4088):
+	for i in range(0, len(data), 4088):
 		part = data[i:i + 4088]
 		last = i + 4088 >= len(data)
 		s.sendall(struct.pack('>BBHHBB', 4, last, len(part) + 8, 0, 1, 0) + part)
