@@ -19,6 +19,9 @@ get default.aspx
 page() { has '<h1>Set in SQLite</h1>' && has '<a href="download.aspx?id=1">Read me</a> (5 downloads)' &&
 	has '<a href="download.aspx?file=files/notes.html">Release notes</a> (7 downloads)'; }
 check "default.aspx shows the appconfig value and both links with their counts" page
+sql "delete from appconfig where keyname='sitename'"
+get default.aspx
+check "default.aspx without the appconfig row" eval "has 'HTTP/1.1 200' head && has '<h1></h1>'"
 
 sent() { # query, id, file, type: the file comes as an attachment and its row counts one more download
 	local n=$(sql "select ndownloads from downloads where id=$2")
