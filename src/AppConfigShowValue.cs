@@ -62,7 +62,6 @@ namespace DownloadControlLibrary {
 			try {
 				cnn.Open();
 				cmd.Parameters.Add("@keyname",SqlDbType.NVarChar).Value=keyName;
-				cmd.ExecuteScalar()?.ToString();
 				output.Write(cmd.ExecuteScalar()?.ToString());
 			} catch(SqlException) {}
 			cnn.Close();
